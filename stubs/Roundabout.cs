@@ -83,6 +83,7 @@ namespace Roundabout
 	public class RawPacket
 	{
 		private readonly List<Property> mProperties = new List<Property>();
+		private readonly MemoryStream mData = new MemoryStream();
 		
 		public class Property
 		{
@@ -121,6 +122,11 @@ namespace Roundabout
 		public void Add(Property property)
 		{
 			mProperties.Add(property);
+			byte[] value = Encoding.UTF8.GetBytes(property.ValueString ?? "");
+			BinaryWriter writer = new BinaryWriter(mData);
+			writer.Write(property.Type);
+			writer.Write(value.Length);
+			writer.Write(value);
 		}
 		
 		public Property GetType(int type)
@@ -130,24 +136,12 @@ namespace Roundabout
 		
 		public byte[] Data
 		{
-			get
-			{
-				MemoryStream stream = new MemoryStream();
-				BinaryWriter writer = new BinaryWriter(stream);
-				foreach (Property p in mProperties)
-				{
-					byte[] value = Encoding.UTF8.GetBytes(p.ValueString ?? "");
-					writer.Write(p.Type);
-					writer.Write(value.Length);
-					writer.Write(value);
-				}
-				return stream.ToArray();
-			}
+			get { return mData.ToArray(); }
 		}
 		
 		public uint DataLen
 		{
-			get { return (uint)Data.Length; }
+			get { return (uint)mData.Length; }
 		}
 	}
 }
