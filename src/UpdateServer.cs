@@ -133,7 +133,12 @@ namespace Update
 		{
 			AssemblyName thisAssemblyName = new AssemblyName(Assembly.GetEntryAssembly().FullName);
 			
-			Version suppliedVersion = new Version(version);
+			Version suppliedVersion;
+			
+			if (!Version.TryParse(version, out suppliedVersion))
+			{
+				return false;
+			}
 			
 			LoggerClient.Log.LogInformation("UpdateServer", "Current SharedComponents Version : " + thisAssemblyName.Version.ToString());
 			LoggerClient.Log.LogInformation("UpdateServer", "Supplied Version : " + suppliedVersion);

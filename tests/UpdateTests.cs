@@ -65,12 +65,13 @@ public class UpdateTests : IDisposable
 	}
 	
 	[Fact]
-	public void SameOrNewerClientIsOfferedNothing()
+	public void SameNewerOrUnreadableVersionIsOfferedNothing()
 	{
 		Offer("u.dll");
 		Version own = Assembly.GetEntryAssembly().GetName().Version;
 		Assert.Empty(Query(own.ToString()));
 		Assert.Empty(Query(new Version(own.Major + 1, 0).ToString()));
+		Assert.Empty(Query("abc"));
 		Assert.False(File.Exists(Path.Combine(mDest, "u.dll")));
 	}
 	
