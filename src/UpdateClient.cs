@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 using Roundabout;
@@ -212,45 +213,45 @@ namespace Update
 		/// <summary>
 		/// Subscribe to this to be notified when the copy begins.
 		/// </summary>
-		public event Update.UpdateClient.UpdateReceiveStart eUpdateReceiveStarted
+		public event UpdateReceiveStart eUpdateReceiveStarted
 		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]add
+			[MethodImpl(MethodImplOptions.Synchronized)]add
 			{
-				mUpdateReceiveStart = (UpdateClient.UpdateReceiveStart)System.Delegate.Combine(mUpdateReceiveStart, value);
+				mUpdateReceiveStart += value;
 			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]remove
+			[MethodImpl(MethodImplOptions.Synchronized)]remove
 			{
-				mUpdateReceiveStart = (UpdateClient.UpdateReceiveStart)System.Delegate.Remove(mUpdateReceiveStart, value);
+				mUpdateReceiveStart -= value;
 			}
 		}
 		
 		/// <summary>
 		/// Subscribe to this to be notified when updating has finished.
 		/// </summary>
-		public event Update.UpdateClient.UpdateReceiveFinished eUpdateReceiveFinished
+		public event UpdateReceiveFinished eUpdateReceiveFinished
 		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]add
+			[MethodImpl(MethodImplOptions.Synchronized)]add
 			{
-				mUpdateReceiveFinished = (UpdateClient.UpdateReceiveFinished)System.Delegate.Combine(mUpdateReceiveFinished, value);
+				mUpdateReceiveFinished += value;
 			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]remove
+			[MethodImpl(MethodImplOptions.Synchronized)]remove
 			{
-				mUpdateReceiveFinished = (UpdateClient.UpdateReceiveFinished)System.Delegate.Remove(mUpdateReceiveFinished, value);
+				mUpdateReceiveFinished -= value;
 			}
 		}
 		
 		/// <summary>
 		/// SUbscribe to this to be notified when an error occured.
 		/// </summary>
-		public event Update.UpdateClient.UpdateReceiveError eUpdateReceiveError
+		public event UpdateReceiveError eUpdateReceiveError
 		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]add
+			[MethodImpl(MethodImplOptions.Synchronized)]add
 			{
-				mUpdateReceiveError = (UpdateClient.UpdateReceiveError)System.Delegate.Combine(mUpdateReceiveError, value);
+				mUpdateReceiveError += value;
 			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]remove
+			[MethodImpl(MethodImplOptions.Synchronized)]remove
 			{
-				mUpdateReceiveError = (UpdateClient.UpdateReceiveError)System.Delegate.Remove(mUpdateReceiveError, value);
+				mUpdateReceiveError -= value;
 			}
 		}
 		#endregion
