@@ -22,7 +22,7 @@ namespace Update
 	/// </summary>
 	public class UpdateClient : IDisposable
 	{			
-		private delegate void CopyCallback(string p0, string p1);
+		private delegate void CopyCallback(string SrcUpdateFile, string DestUpdateFile);
 		
 		// Delegate for starting
 		public delegate void UpdateReceiveStart(string SrcUpdateFile, string DestUpdateFile);
@@ -117,23 +117,23 @@ namespace Update
 		/// <summary>
 		/// Called on data. Expecting a tag-type-len-value file.
 		/// </summary>
-		/// <param name="mClient">Client the data came from.</param>
+		/// <param name="client">Client the data came from.</param>
 		/// <param name="b">Byte buffer where the data is.</param>
-		private void OnDataReceived(IClient mClient, byte[] b)
+		private void OnDataReceived(IClient client, byte[] b)
 		{
-			RawPacket RawPacket = new RawPacket(b);
+			RawPacket packet = new RawPacket(b);
 			
-			RawPacket.Property srcRootFileName = RawPacket.GetType(1);
+			RawPacket.Property srcRootDirectory = packet.GetType(1);
 			
-			RawPacket.Property fileName = RawPacket.GetType(2);
+			RawPacket.Property fileName = packet.GetType(2);
 			
 			// Big problems. 
-			if (srcRootFileName == null || fileName == null)
+			if (srcRootDirectory == null || fileName == null)
 			{
 				return;
 			}
 			
-			mSrcUpdateRootDirectory = srcRootFileName.ValueString;
+			mSrcUpdateRootDirectory = srcRootDirectory.ValueString;
 			mSrcUpdateFile = fileName.ValueString;
 			
 			
@@ -203,10 +203,10 @@ namespace Update
 				throw new InvalidOperationException("Must set up all callback functions before calling QueryVersionUpdate");
 			}
 			
-			RawPacket RawPacket = new RawPacket();
-			RawPacket.Add(new RawPacket.Property(0, mVersion));
+			RawPacket packet = new RawPacket();
+			packet.Add(new RawPacket.Property(0, mVersion));
 			
-			mExtensionInterface.SendDataToServer(RawPacket.Data, (int)RawPacket.DataLen);
+			mExtensionInterface.SendDataToServer(packet.Data, (int)packet.DataLen);
 		}
 		
 		#region Events

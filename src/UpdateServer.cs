@@ -81,12 +81,12 @@ namespace Update
 		/// <summary>
 		/// Callback fro receiving data
 		/// </summary>
-		/// <param name="mClient">client associated with this data</param>
+		/// <param name="client">client associated with this data</param>
 		/// <param name="b">Byre buffer where the data is.</param>
-		private void OnDataReceived(IClient mClient, byte[] b)
+		private void OnDataReceived(IClient client, byte[] b)
 		{
-			RawPacket RawPacket = new RawPacket(b);
-			RawPacket.Property versionProp = RawPacket.GetType(0);
+			RawPacket packet = new RawPacket(b);
+			RawPacket.Property versionProp = packet.GetType(0);
 			
 			if (versionProp == null)
 			{
@@ -121,7 +121,7 @@ namespace Update
 			Raw.Add(new RawPacket.Property(1, mRootSourceDirectory));
 			Raw.Add(new RawPacket.Property(2, mFileName));
 			
-			mExtensionInterface.SendData(mClient.UniqueId, Raw.Data, (int)Raw.DataLen);
+			mExtensionInterface.SendData(client.UniqueId, Raw.Data, (int)Raw.DataLen);
 		}
 		
 		/// <summary>
